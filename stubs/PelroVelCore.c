@@ -45,8 +45,8 @@ static struct {
     peer peers[MAX_PEERS], paired[MAX_PEERS], target;
     int peer_count, paired_count;
     int pairing, identity_changed, control, session, audio_active, update_pending;
-    long long next_id, request_id, session_id;
-    char code[8], update_version[64];
+    long long next_id, session_id;
+    char request[32], code[8], update_version[64];
     signal_fn signal;
 } core;
 
@@ -233,10 +233,8 @@ EXPORT const char *pv_read(void)
            core.session && core.audio_active ? "true" : "false", core.session ? core.session_id : 0);
     append("\"videoHardware\":null,\"measuredControlRttMs\":null,\"pairing\":");
     if (core.pairing) {
-        char request[32];
-        snprintf(request, sizeof request, "pair-%lld", core.request_id);
         append("{");
-        append_string("requestId", request);
+        append_string("requestId", core.request);
         append_string("peerName", core.target.name);
         append_string("code", core.code);
         append("\"identityChanged\":%s},", core.identity_changed ? "true" : "false");
@@ -300,7 +298,7 @@ static int connect_to(const char *id, int control)
     }
     core.pairing = 1;
     core.identity_changed = known != NULL;
-    core.request_id = ++core.next_id;
+    snprintf(core.request, sizeof core.request, "pair-%lld", ++core.next_id);
     pairing_code(row->device_id);
     snprintf(core.status, TEXT, "Pairing with %s", row->name);
     return 0;
@@ -308,9 +306,7 @@ static int connect_to(const char *id, int control)
 
 static int answer_pairing(const char *request, int accept)
 {
-    char expected[32];
-    snprintf(expected, sizeof expected, "pair-%lld", core.request_id);
-    if (!core.pairing || strcmp(request, expected)) return fail("No pairing request \"%s\" is waiting.", request);
+    if (!core.pairing || strcmp(request, core.request)) return fail("No pairing request \"%s\" is waiting.", request);
     core.pairing = 0;
     if (!accept) {
         snprintf(core.status, TEXT, "Pairing with %s was rejected", core.target.name);
