@@ -633,7 +633,8 @@ internal sealed class ShellViewModel : INotifyPropertyChanged
             // open.
             if (stopping || !native.UpdatePending) return;
             preparing = true;
-            // Polling stops while the update is prepared; it restarts only on a recovery signal.
+            // Polling stops while the update is prepared; it restarts on a recovery signal or a
+            // failure.
             statusTimer.Stop();
             await native.CloseViewerAsync();
             Changed();
@@ -643,8 +644,15 @@ internal sealed class ShellViewModel : INotifyPropertyChanged
         catch (Exception e)
         {
             Report(e);
-            // Any failure declines the pending update, so it is not left half-prepared.
+            // Any failure declines the pending update, so it is not left half-prepared, and ends
+            // preparation so the shell and polling come back.
             native.DeclineUpdate();
+            if (preparing && !stopping)
+            {
+                preparing = false;
+                statusTimer.Start();
+                Poll();
+            }
         }
         finally { updateGate.Release(); }
     }
