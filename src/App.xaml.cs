@@ -231,19 +231,19 @@ static class EnglishDialog
         if(confirmation)
         {
             var confirm=new System.Windows.Controls.Button{Content="Disconnect and update",MinWidth=160,Margin=new Thickness(0,0,12,0)};
-            confirm.Click+=((object? _,RoutedEventArgs __)=>dialog.DialogResult=true);
+            confirm.Click+=(_,_)=>dialog.DialogResult=true;
             buttons.Children.Add(confirm);
         }
         // With no confirm button, the close button serves as OK, Enter and Escape all at once; in
         // a confirmation it means Cancel, and so returns false.
         var close=new System.Windows.Controls.Button{Content=confirmation?"Cancel":"OK",MinWidth=90,IsCancel=true,IsDefault=true};
-        close.Click+=((object? _,RoutedEventArgs __)=>dialog.DialogResult=!confirmation);
+        close.Click+=(_,_)=>dialog.DialogResult=!confirmation;
         buttons.Children.Add(close);
         panel.Children.Add(buttons);
         dialog.Content=panel;
         // Focus starts on the close or cancel button, so pressing Enter never triggers the
         // confirming action by accident.
-        dialog.Loaded+=((object? _,RoutedEventArgs __)=>close.Focus());
+        dialog.Loaded+=(_,_)=>close.Focus();
         return dialog.ShowDialog()==true;
     }
 }

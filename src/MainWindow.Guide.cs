@@ -29,7 +29,7 @@ internal static class OnboardingChecks
         int hostChanges = 0, firewallOpens = 0;
         // The fake host path applies the requested state as if core confirmed it; hostChanges
         // counts each request reaching it.
-        model.HostSharingForTest = new Action<bool>(enabled => { hostChanges++; model.ApplySnapshotForTest(new Snapshot { HostEnabled = enabled }); });
+        model.HostSharingForTest = enabled => { hostChanges++; model.ApplySnapshotForTest(new Snapshot { HostEnabled = enabled }); };
         model.OpenFirewallSettings = () => firewallOpens++;
         await model.SetGuideStoreForTest(store);
         Require(model.GuidePage && model.GuideChooseRole, "First run opens role selection");
