@@ -39,7 +39,7 @@ internal sealed class TrayIcons : IDisposable
         return (Icon)loaded.Clone();
     }
 
-    internal System.Drawing.Icon Select(bool darkTaskbar, bool beingControlled) =>
+    internal Icon Select(bool darkTaskbar, bool beingControlled) =>
         beingControlled ? red : darkTaskbar ? white : black;
 
     internal static bool IsDarkTaskbar()
